@@ -85,7 +85,7 @@ namespace summit
         int retryCount = 0;
         bool DebugTxRxWIndows = false;
 
-        private Regex IsValid = new Regex(@"^[a-zA-Z0-9.,=\-/ ]*$");
+        private Regex IsValid = new Regex(@"^[a-zA-Z0-9.,=\-/ ?]*$");
 
         private SerialPort comPort = new SerialPort();
 
