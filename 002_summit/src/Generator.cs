@@ -829,7 +829,7 @@ namespace summit
                         if (maxSmallMaStations > 0)
                         {
                             for (i = 0; i < maxSmallMaStations; i++)
-                                temp = temp + maSmallChart[i].ToString("g") + "&";
+                                temp = temp + (i > 0 ? "," : "") + maSmallChart[i].ToString("g");
                         }
                         else
                             temp = "#";
@@ -860,7 +860,7 @@ namespace summit
                         if (maxLargeMaStations > 0)
                         {
                             for (j = 0; j < maxLargeMaStations; j++)
-                                temp2 = temp2 + maLargeChart[j].ToString("g") + "&";
+                                temp2 = temp2 + (j > 0 ? "," : "") + maLargeChart[j].ToString("g");
                         }
                         else
                             temp2 = "#";
@@ -922,7 +922,7 @@ namespace summit
                         if (maxSmallmAsStations > 0)
                         {
                             for (k = 0; k < maxSmallmAsStations; k++)
-                            temp15 = temp15 + mAsSmallChart[k].ToString("g") + "&";
+                            temp15 = temp15 + (k > 0 ? "," : "") + mAsSmallChart[k].ToString("g");
                         }
                         else
                             temp15 = "#";
@@ -949,7 +949,7 @@ namespace summit
                         if (maxLargemAsStations > 0)
                         {
                             for (l = 0; l < maxLargemAsStations; l++)
-                                temp16 = temp16 + mAsLargeChart[l].ToString("g") + "&";
+                                temp16 = temp16 + (l > 0 ? "," : "") + mAsLargeChart[l].ToString("g");
                         }
                         else
                             temp16 = "#";
@@ -1347,11 +1347,9 @@ namespace summit
             //Buffer these returned strings to obtain good readable data one packet at a time
             try
             {
-                // On a read timeout, RxString keeps the previous packet. That old text is what
-                // reaches the debug queue and parsing.
                 RxString = comPort.ReadLine();
             }
-            catch (System.TimeoutException) { }  //who cares about blogging as everything is took care of by either message
+            catch (System.TimeoutException) { return; }  //who cares about blogging as everything is took care of by either message
                                                  // from datareceived or watchstaion cmderr
 
             if (DebugTxRxWIndows == true)

@@ -79,16 +79,17 @@ namespace Stubs
             SendLine(Frame(body));
         }
 
-        // Sends a line as it is, so a caller can also send a broken packet. Generator reads one line
-        // per DataReceived event, so two packets are kept about 100 ms apart.
-        public void SendLine(string line)
+        // Sends a line as it is, so a caller can also send a broken packet or, without its end, the
+        // first part of one. Generator reads one line per DataReceived event, so two packets are
+        // kept about 100 ms apart.
+        public void SendLine(string line, bool end = true)
         {
             lock (sendLock)
             {
                 TimeSpan wait = lastSent.AddMilliseconds(100) - DateTime.UtcNow;
                 if (wait > TimeSpan.Zero)
                     Thread.Sleep(wait);
-                port.Write(line + "\n");
+                port.Write(end ? line + "\n" : line);
                 lastSent = DateTime.UtcNow;
             }
             log("sent " + line);

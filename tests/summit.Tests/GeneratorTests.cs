@@ -237,6 +237,9 @@ namespace summit.Tests
             Assert.Equal(0, generator.MisGenUserEvent);
             Assert.True(WaitUntil(() => StandInGot("&G&U02=81&C03=HF 50-150&C04=60")));
 
+            standIn.Send("&G&C08=?&C09=?&C15=?&C16=?");
+            Assert.True(WaitUntil(() => StandInGot("&G&C08=10,25,50,100&C09=100,200,320,400,500&C15=0.5,1,2,4,8&C16=1,2.5,5,10,20,40")));
+
             standIn.Send("&G&U02=82");
             Assert.True(WaitUntil(() => generator.MisGenUserEvent == 1));
             Assert.Equal(82, generator.KVp);
@@ -302,6 +305,22 @@ namespace summit.Tests
             Assert.True(generator.OpenGeneratorComPort(Port));
             generator.sendDataToConsole("&W&U02=?");
             Assert.True(WaitUntil(() => standIn.Received.Contains("~U&000001D6&0008&W&U02=?")));
+        }
+
+        [Fact]
+        public void ALineThatTimesOutIsNotTakenForThePacketBeforeIt()
+        {
+            Assert.True(generator.OpenGeneratorComPort(Port));
+            standIn.FallSilent(3000);
+            standIn.Send("&G&E03=Once");
+            Assert.True(WaitUntil(() => StandInGot("&G&E03=Once")));
+
+            string late = GeneratorStandIn.Frame("&G&E03=Late");
+            standIn.SendLine(late.Substring(0, 5), false);
+            Thread.Sleep(1000);
+            standIn.SendLine(late.Substring(5));
+            Assert.True(WaitUntil(() => StandInGot("&G&E03=Late")));
+            Assert.Equal(1, standIn.Received.Count(line => line.EndsWith("&G&E03=Once")));
         }
 
         [Theory]
