@@ -367,7 +367,10 @@ namespace GarraNia
 
             // The region has to be set before the base paint runs, so the base drawing is clipped
             // to the ellipse.
+            Region oldRegion = this.Region;
             this.Region = new Region(buttonPath);
+            oldRegion?.Dispose();
+            buttonPath.Dispose();
 
             // Call the OnPaint method of the base class.
             base.OnPaint(e);

@@ -93,8 +93,8 @@ namespace summit
         // the Watchdog puts a lock so that no command from the watchdog routine ComCheck
         // can be sent when workStationWaiting is true.
 
-        private static System.Timers.Timer tmrLostCom;  //timer to check com for a timeout or lost communication with the generator
-        private static System.Timers.Timer tmrmAsErr;
+        private System.Timers.Timer tmrLostCom;  //timer to check com for a timeout or lost communication with the generator
+        private System.Timers.Timer tmrmAsErr;
         private int workStationWaiting = 0;
         private int dllWaiting = 0;
         private int watchDogErrCnt = 0;
@@ -590,9 +590,7 @@ namespace summit
 
         public Boolean OpenGeneratorComPort(String PortName, bool debug)
         {
-            // Any call to this overload turns on the debug queues, whatever value is passed in
-            // debug.
-            DebugTxRxWIndows = true;
+            DebugTxRxWIndows = debug;
             return TryOpenPort(PortName);
         }
 

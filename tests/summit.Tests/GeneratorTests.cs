@@ -8,9 +8,6 @@ using Stubs;
 using summit;
 using Xunit;
 
-// Generator's timers are static, so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace summit.Tests
 {
     // Each test gets its own socat pseudo-terminal pair, with the generator stand-in on one end and
