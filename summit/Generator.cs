@@ -1198,7 +1198,7 @@ namespace summit
         private void ParseRxPacket()
         {
             string CommandType;
-            Boolean sendAck = false;
+            Boolean withholdAck = false;
             GenInvalidData = false;
             ResponseMessage = "";
 
@@ -1245,10 +1245,9 @@ namespace summit
                 else // the character set was not of ascii alphanumeric values excluding "&" and "~"
                 {
                     // A field with characters outside the allowed set is echoed back, and the flag
-                    // it sets stops the "&G" reply for this whole packet, even though the field is
-                    // named sendAck.
+                    // it sets stops the "&G" reply for this whole packet.
                     AppendToGenMessage(PacketFields[i]);  //append the invalid message to the outgoing return string
-                    sendAck = true;  //don't send back an acknowledgement
+                    withholdAck = true;  //don't send back an acknowledgement
                 }
                 i++;
             }
@@ -1258,7 +1257,7 @@ namespace summit
             // text.
             if (!GenSentWorkStationReply)
             {
-                if ((ResponseMessage.Length > 0) && (!sendAck))  //this means that a configUser command was issued but not with the question mark
+                if ((ResponseMessage.Length > 0) && (!withholdAck))  //this means that a configUser command was issued but not with the question mark
                 {
                     ResponseMessage = "&G" + ResponseMessage;
                     sendDataToConsole(ResponseMessage);
