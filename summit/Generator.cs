@@ -83,7 +83,7 @@ namespace summit
         private int genConfEvent = 0;
 
         int retryCount = 0;
-        bool DebugTxRxWIndows = false;
+        bool DebugTxRxWindows = false;
 
         private Regex IsValid = new Regex(@"^[a-zA-Z0-9.,=\-/ ?]*$");
 
@@ -584,13 +584,13 @@ namespace summit
 
         public Boolean OpenGeneratorComPort(String PortName)
         {
-            DebugTxRxWIndows = false;
+            DebugTxRxWindows = false;
             return TryOpenPort(PortName);
         }
 
         public Boolean OpenGeneratorComPort(String PortName, bool debug)
         {
-            DebugTxRxWIndows = debug;
+            DebugTxRxWindows = debug;
             return TryOpenPort(PortName);
         }
 
@@ -1319,7 +1319,7 @@ namespace summit
             }
             catch (System.IO.IOException) { tmrLostCom.Enabled = true; return; }
 
-            if (DebugTxRxWIndows == true)
+            if (DebugTxRxWindows == true)
             {
                 // The debug queue fills only empty slots. Once all 20 are used, new messages are
                 // dropped until the consumer clears slots.
@@ -1349,7 +1349,7 @@ namespace summit
             catch (System.TimeoutException) { return; }  //who cares about blogging as everything is took care of by either message
                                                  // from datareceived or watchstaion cmderr
 
-            if (DebugTxRxWIndows == true)
+            if (DebugTxRxWindows == true)
             {   //build the received message for viewing in GUI_Dev
                 for (int i = 0; i < maxMsgQ; i++)
                 {
