@@ -709,7 +709,7 @@ namespace summit
 
         public bool UpdateGenAecPosition()
         {
-            workStationCmd = "&W&U07=" + (aecLeftWork).ToString("G") + "&U08=" + aecCenterWork.ToString("G") + "&U09=" + aecRightWork.ToString("G");
+            workStationCmd = "&W&U07=" + aecLeftWork.ToString("G") + "&U08=" + aecCenterWork.ToString("G") + "&U09=" + aecRightWork.ToString("G");
             return SendWorkStationCmd(250);
         }
 
@@ -737,7 +737,7 @@ namespace summit
 
         public bool WorkStationError(int Error)
         {
-            workStationCmd = "&W&E04=" + (Error).ToString("G");
+            workStationCmd = "&W&E04=" + Error.ToString("G");
             return SendWorkStationCmd(550);
         }
 
@@ -1071,10 +1071,10 @@ namespace summit
 
                 case "03":
                     if (RemoveQM == true)
-                        AppendToGenMessageRemoveQM(Command, Convert.ToString(focalSpot));
+                        AppendToGenMessageRemoveQM(Command, focalSpot);
                     else
                     { 
-                        focalSpot = Convert.ToString(Command.Substring(4));
+                        focalSpot = Command.Substring(4);
                         focalSpotWork = focalSpot;
                         genUserEvent = 1;
                     }
