@@ -820,18 +820,18 @@ namespace summit
 
                 case "08":
                     int i;
-                    string temp = "";
-                    string[] temp08;
+                    string maSmallList = "";
+                    string[] maSmallValues;
                     if (RemoveQM == true)
                     {
                         if (maxSmallMaStations > 0)
                         {
                             for (i = 0; i < maxSmallMaStations; i++)
-                                temp = temp + (i > 0 ? "," : "") + maSmallChart[i].ToString("g");
+                                maSmallList = maSmallList + (i > 0 ? "," : "") + maSmallChart[i].ToString("g");
                         }
                         else
-                            temp = "#";
-                        AppendToGenMessageRemoveQM(Command, temp);
+                            maSmallList = "#";
+                        AppendToGenMessageRemoveQM(Command, maSmallList);
                     }
                     else
                     {
@@ -840,10 +840,10 @@ namespace summit
                         // "C08=10,20,30" stores 3 entries. Entries past the count keep their old
                         // values.
                         Command = Command.Substring(4);
-                        temp08 = Command.Split(new Char[] { ',' });
-                        for (i = 0; i < temp08.Length && i < maSmallChart.Length; i++)
+                        maSmallValues = Command.Split(new Char[] { ',' });
+                        for (i = 0; i < maSmallValues.Length && i < maSmallChart.Length; i++)
                         {
-                            maSmallChart[i] = Int32.Parse(temp08[i]);
+                            maSmallChart[i] = Int32.Parse(maSmallValues[i]);
                         }
                         maxSmallMaStations = i;
                     }
@@ -851,26 +851,26 @@ namespace summit
 
                 case "09":
                     int j;
-                    string temp2 = "";
-                    string[] temp09;
+                    string maLargeList = "";
+                    string[] maLargeValues;
                     if (RemoveQM == true)
                     {
                         if (maxLargeMaStations > 0)
                         {
                             for (j = 0; j < maxLargeMaStations; j++)
-                                temp2 = temp2 + (j > 0 ? "," : "") + maLargeChart[j].ToString("g");
+                                maLargeList = maLargeList + (j > 0 ? "," : "") + maLargeChart[j].ToString("g");
                         }
                         else
-                            temp2 = "#";
-                        AppendToGenMessageRemoveQM(Command, temp2);
+                            maLargeList = "#";
+                        AppendToGenMessageRemoveQM(Command, maLargeList);
                     }
                     else
                     {
                         Command = Command.Substring(4);
-                        temp09 = Command.Split(new Char[] { ',' });
-                        for (j = 0; j < temp09.Length && j < maLargeChart.Length; j++)
+                        maLargeValues = Command.Split(new Char[] { ',' });
+                        for (j = 0; j < maLargeValues.Length && j < maLargeChart.Length; j++)
                         {
-                            maLargeChart[j] = Int32.Parse(temp09[j]);
+                            maLargeChart[j] = Int32.Parse(maLargeValues[j]);
                         }
                         maxLargeMaStations = j;
                     }
@@ -913,26 +913,26 @@ namespace summit
 
                 case "15":
                     int k;
-                    string temp15 = "";
-                    string[] temp15full;
+                    string mAsSmallList = "";
+                    string[] mAsSmallValues;
                     if (RemoveQM == true)
                     {
                         if (maxSmallmAsStations > 0)
                         {
                             for (k = 0; k < maxSmallmAsStations; k++)
-                            temp15 = temp15 + (k > 0 ? "," : "") + mAsSmallChart[k].ToString("g");
+                            mAsSmallList = mAsSmallList + (k > 0 ? "," : "") + mAsSmallChart[k].ToString("g");
                         }
                         else
-                            temp15 = "#";
-                        AppendToGenMessageRemoveQM(Command, temp15);
+                            mAsSmallList = "#";
+                        AppendToGenMessageRemoveQM(Command, mAsSmallList);
                     }
                     else
                     {
                         Command = Command.Substring(4);
-                        temp15full = Command.Split(new Char[] { ',' });
-                        for (k = 0; k < temp15full.Length && k < mAsSmallChart.Length; k++)
+                        mAsSmallValues = Command.Split(new Char[] { ',' });
+                        for (k = 0; k < mAsSmallValues.Length && k < mAsSmallChart.Length; k++)
                         {
-                            mAsSmallChart[k] = float.Parse(temp15full[k]);
+                            mAsSmallChart[k] = float.Parse(mAsSmallValues[k]);
                         }
                         maxSmallmAsStations = k;
                     }
@@ -940,26 +940,26 @@ namespace summit
 
                 case "16":
                     int l;
-                    string temp16 = "";
-                    string[] temp16full;
+                    string mAsLargeList = "";
+                    string[] mAsLargeValues;
                     if (RemoveQM == true)
                     {
                         if (maxLargemAsStations > 0)
                         {
                             for (l = 0; l < maxLargemAsStations; l++)
-                                temp16 = temp16 + (l > 0 ? "," : "") + mAsLargeChart[l].ToString("g");
+                                mAsLargeList = mAsLargeList + (l > 0 ? "," : "") + mAsLargeChart[l].ToString("g");
                         }
                         else
-                            temp16 = "#";
-                        AppendToGenMessageRemoveQM(Command, temp16);
+                            mAsLargeList = "#";
+                        AppendToGenMessageRemoveQM(Command, mAsLargeList);
                     }
                     else
                     {
                         Command = Command.Substring(4);
-                        temp16full = Command.Split(new Char[] { ',' });
-                        for (l = 0; l < temp16full.Length && l < mAsLargeChart.Length; l++)
+                        mAsLargeValues = Command.Split(new Char[] { ',' });
+                        for (l = 0; l < mAsLargeValues.Length && l < mAsLargeChart.Length; l++)
                         {
-                            mAsLargeChart[l] = float.Parse(temp16full[l]);
+                            mAsLargeChart[l] = float.Parse(mAsLargeValues[l]);
                         }
                         maxLargemAsStations = l;
                     }
