@@ -61,7 +61,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S1_OpensAndClosesThePortAndFailsOnANameThatCannotBeOpened()
+        public void OpensAndClosesThePortAndFailsOnANameThatCannotBeOpened()
         {
             Assert.False(generator.OpenGeneratorComPort(folder + "/missing"));
             Assert.True(generator.OpenGeneratorComPort(Port));
@@ -72,7 +72,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S2_TurnOnFromLowPowerWaitsForTheResetNoticeThenOnlyLoadsWhenPowered()
+        public void TurnOnFromLowPowerWaitsForTheResetNoticeThenOnlyLoadsWhenPowered()
         {
             Assert.False(generator.TurnOn(Generator.PowerOnOffType.OnNormal));
             OpenAndTurnOn();
@@ -89,7 +89,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S2_TurnOnCalibrateSendsPowerTwo()
+        public void TurnOnCalibrateSendsPowerTwo()
         {
             Assert.True(generator.OpenGeneratorComPort(Port));
             Assert.True(generator.TurnOn(Generator.PowerOnOffType.OnCalibrate));
@@ -97,7 +97,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S3_TurnOffClearsTheCachedParametersAndRaisesTheEvents()
+        public void TurnOffClearsTheCachedParametersAndRaisesTheEvents()
         {
             OpenAndTurnOn();
             Assert.True(generator.RequestGenParameters());
@@ -114,7 +114,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S4_RequestGenParametersLoadsConfigurationAndUserValues()
+        public void RequestGenParametersLoadsConfigurationAndUserValues()
         {
             OpenAndTurnOn();
             Assert.True(generator.RequestGenParameters());
@@ -132,7 +132,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S5_TechniquesAreStagedAndShownAfterTheGeneratorReplies()
+        public void TechniquesAreStagedAndShownAfterTheGeneratorReplies()
         {
             OpenAndTurnOn();
             generator.KVp = 81;
@@ -162,7 +162,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S6_AecDensityIsSentAsU10()
+        public void AecDensityIsSentAsU10()
         {
             OpenAndTurnOn();
             generator.AecDensity = -2;
@@ -172,7 +172,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S7_AecFieldsAreSentAsU07ToU09()
+        public void AecFieldsAreSentAsU07ToU09()
         {
             OpenAndTurnOn();
             generator.AecLeft = 1;
@@ -184,7 +184,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S8_ReceptorIsSentAsU06()
+        public void ReceptorIsSentAsU06()
         {
             OpenAndTurnOn();
             generator.ReceptorInuse = "W";
@@ -194,7 +194,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S9_GeneratorMessagesAreShownAndClearedByTheAcknowledgement()
+        public void GeneratorMessagesAreShownAndClearedByTheAcknowledgement()
         {
             OpenAndTurnOn();
             foreach ((string body, int type) in new[] { ("&G&E01=Tube overheat", 1), ("&G&E02=Door open", 2), ("&G&E03=Calibrate soon", 3) })
@@ -212,7 +212,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S10_WorkStationErrorIsSentAsE04()
+        public void WorkStationErrorIsSentAsE04()
         {
             OpenAndTurnOn();
             Assert.True(generator.WorkStationError(7));
@@ -220,7 +220,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S11_GeneratorStartedPacketsAreAppliedAnsweredAndRaiseEvents()
+        public void GeneratorStartedPacketsAreAppliedAnsweredAndRaiseEvents()
         {
             OpenAndTurnOn();
             Assert.True(generator.RequestGenParameters());
@@ -265,7 +265,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S12_WatchdogPollsReportsTheLostLinkOnceAndItsReturn()
+        public void WatchdogPollsReportsTheLostLinkOnceAndItsReturn()
         {
             Assert.True(generator.OpenGeneratorComPort(Port));
             Assert.True(WaitUntil(() => StandInGot("&W&U01=?")));
@@ -281,7 +281,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S13_DebugQueuesTimeStampEachPacketIntoTheFirstEmptySlot()
+        public void DebugQueuesTimeStampEachPacketIntoTheFirstEmptySlot()
         {
             Assert.True(generator.OpenGeneratorComPort(Port, true));
             Assert.True(generator.WorkStationError(3));
@@ -297,7 +297,7 @@ namespace summit.Tests
         }
 
         [Fact]
-        public void S14_PacketsAreFramedWithByteSumAndLength()
+        public void PacketsAreFramedWithByteSumAndLength()
         {
             Assert.True(generator.OpenGeneratorComPort(Port));
             generator.sendDataToConsole("&W&U02=?");
