@@ -1338,9 +1338,9 @@ namespace summit
 
         private void comPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            uint checkSumCalc = 0;
+            uint rxCheckSum = 0;
             int rxAmt = 0;
-            uint rxSum = 0;
+            uint checkSumCalc = 0;
             //Buffer these returned strings to obtain good readable data one packet at a time
             try
             {
@@ -1372,7 +1372,7 @@ namespace summit
             {
                 if (System.Text.RegularExpressions.Regex.IsMatch(PacketFields[1], "^[a-zA-Z0-9]*$"))
                 {
-                    if (!UInt32.TryParse(PacketFields[1], System.Globalization.NumberStyles.HexNumber, null, out checkSumCalc))
+                    if (!UInt32.TryParse(PacketFields[1], System.Globalization.NumberStyles.HexNumber, null, out rxCheckSum))
                         return;
                 }
                 else
@@ -1392,14 +1392,14 @@ namespace summit
                 // side alone breaks every packet.
                 for (int i = 16; i < RxString.Length; i++)
                 {
-                    rxSum = rxSum + Convert.ToByte(RxString[i]);
+                    checkSumCalc = checkSumCalc + Convert.ToByte(RxString[i]);
                 }
 
                 // Both the byte sum and the declared length must match. For example, a body of
                 // "&W&U01=1" is 8 characters, so its length field reads "0008" and RxString is 24
                 // characters long. A packet that fails either check is dropped silently, with no
                 // reply and no event.
-                if (checkSumCalc.Equals(rxSum) && rxAmt.Equals(RxString.Length - 16))
+                if (rxCheckSum.Equals(checkSumCalc) && rxAmt.Equals(RxString.Length - 16))
                 {
                     //the generator parses AND returns a full message for GUI_SVR
                     //the GUI only gets back the acknolegements
